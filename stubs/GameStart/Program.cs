@@ -8,6 +8,10 @@ using BepInEx.Bootstrap;
 
 internal static class Program
 {
+    // The engine calls each MonoBehaviour's private Update once a frame.
+    private static readonly MethodInfo ZNetUpdate =
+        typeof(ZNet).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
+
     private static int Main(string[] args)
     {
         bool server = args.Length == 3 && args[0] == "server";
@@ -37,10 +41,9 @@ internal static class Program
         return 0;
     }
 
-    // The engine calls each MonoBehaviour's private Update once a frame.
     private static void RunFrame(ZNet znet)
     {
-        typeof(ZNet).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(znet, null);
+        ZNetUpdate.Invoke(znet, null);
         Thread.Sleep(20);
     }
 }
