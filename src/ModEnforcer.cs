@@ -87,7 +87,7 @@ namespace MiviTra
                     catch { }
                     try
                     {
-                        pending.Peer.m_rpc?.Invoke("FuriousAC_Request");
+                        pending.Peer.m_rpc?.Invoke(RpcHandlers.RpcRequestName);
                     }
                     catch (Exception ex)
                     {
