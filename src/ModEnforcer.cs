@@ -329,7 +329,7 @@ namespace MiviTra
             // and prevents a malformed/unbounded client list from amplifying work.
             int maxShown = Math.Max(1, Plugin.MaxDisplayedProblems.Value);
             List<string> shown = problems.Count > maxShown ? problems.GetRange(0, maxShown) : problems;
-            string reason = string.Join("\n", shown.ToArray());
+            string reason = string.Join("\n", shown);
             if (problems.Count > maxShown)
             {
                 reason += $"\n... y {problems.Count - maxShown} problema(s) más.";

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.IO;
 using BepInEx;
 using Mono.Cecil;
